@@ -385,6 +385,38 @@ namespace SimpleLogger
             openFlag = false;
         }
 
+        #region 送受信
+
+        /// <summary>受信データをバッファの先頭から読み込む</summary>
+        /// <returns>成功フラグ</returns>
+        public bool ReadBytes(ref byte[] buffer)
+        {
+            int nBytesRead = 0;
+            unsafe
+            {
+                fixed (byte* pBuffer = buffer)
+                {
+                    return ReadFile(hComm, pBuffer, buffer.Length, &nBytesRead, 0);
+                }
+            }
+        }
+
+        /// <summary>データを送信する</summary>
+        /// <returns>成功フラグ</returns>
+        public bool WriteBytes(byte[] buffer)
+        {
+            int nBytesWritten = 0;
+            unsafe
+            {
+                fixed (byte* pBuffer = buffer)
+                {
+                    return WriteFile(hComm, pBuffer, buffer.Length, &nBytesWritten, 0);
+                }
+            }
+        }
+
+        #endregion
+
         #region Windows API ライブラリ
 
 
