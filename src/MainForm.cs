@@ -97,8 +97,7 @@ namespace SimpleLogger {
 		}
 
 		private void SetupRs232c() {
-			// The combo indices follow the item order in InitializeComponent. Flow control is not
-			// passed to the port.
+			// The combo indices follow the item order in InitializeComponent.
 			if (comboBoxBytesize.SelectedIndex == 0)
 				rs232c.SetByteSize(Rs232c.ByteSize.B7);
 			else if (comboBoxBytesize.SelectedIndex == 1)
@@ -117,6 +116,13 @@ namespace SimpleLogger {
 				rs232c.SetStopBits(Rs232c.StopBits.B15);
 			else if (comboBoxStopbit.SelectedIndex == 2)
 				rs232c.SetStopBits(Rs232c.StopBits.B20);
+
+			if (comboBoxFlow.SelectedIndex == 0)
+				rs232c.SetFlowControl(Rs232c.FlowControl.None);
+			else if (comboBoxFlow.SelectedIndex == 1)
+				rs232c.SetFlowControl(Rs232c.FlowControl.Hardware);
+			else if (comboBoxFlow.SelectedIndex == 2)
+				rs232c.SetFlowControl(Rs232c.FlowControl.Software);
 
 			rs232c.SetBaudRate(int.Parse((String)comboBoxBaudrate.SelectedItem));
 			rs232c.Port = (String)comboBoxPort.SelectedItem;
@@ -242,10 +248,10 @@ namespace SimpleLogger {
 								// next read.
 								for (int i = 0; i < strS.Length; i++) {
 									if (i < strS.Length - 1) {
-										PrintMessage(strS[i]);
+										PrintMessage("{0}", strS[i]);
 									} else {
 										if (recMessage.EndsWith(delimiter)) {
-											PrintMessage(strS[i]);
+											PrintMessage("{0}", strS[i]);
 											recMessage = "";
 										} else {
 											recMessage = strS[i];

@@ -68,14 +68,19 @@ namespace SimpleLogger.Tests {
 			Assert.Equal("1000", Get<TextBox>("textBoxFileSize").Text);
 		}
 
-		[Fact]
-		public void J2_StartOpensThePortWithTheSettings() {
+		[Theory]
+		[InlineData(1, " crtscts", "-ixon -ixoff")]
+		[InlineData(2, "-crtscts", " ixon ixoff")]
+		public void J2_StartOpensThePortWithTheSettings(int flow, string hardwareFlow, string softwareFlow) {
 			Get<ComboBox>("comboBoxBaudrate").SelectedIndex = 8;
 			Get<ComboBox>("comboBoxStopbit").SelectedIndex = 2;
+			Get<ComboBox>("comboBoxFlow").SelectedIndex = flow;
 			Start();
 			string settings = pair.Settings();
 			Assert.Contains("speed 19200 baud", settings);
 			Assert.Contains(" cstopb", settings);
+			Assert.Contains(hardwareFlow, settings);
+			Assert.Contains(softwareFlow, settings);
 			Assert.False(Get<ComboBox>("comboBoxPort").Enabled);
 			Assert.False(Get<Button>("buttonStart").Enabled);
 		}
@@ -94,9 +99,11 @@ namespace SimpleLogger.Tests {
 			Start();
 			pair.Send("first\r\nsec");
 			WaitForLog("first");
-			pair.Send("ond\r\n");
+			pair.Send("ond {\"a\":1}\r\n");
 			WaitForLog("second");
-			Assert.StartsWith("second\r\nfirst\r\n", Log);
+			pair.Send("third\r\n");
+			WaitForLog("third");
+			Assert.StartsWith("third\r\nsecond {\"a\":1}\r\nfirst\r\n", Log);
 		}
 
 		[Fact]
