@@ -33,8 +33,12 @@ namespace SimpleLogger.Tests {
 			new Thread(() => {
 				byte[] buffer = new byte[256];
 				int count;
-				while ((count = peerIn.Read(buffer, 0, buffer.Length)) > 0)
-					lock (received) received.Append(Encoding.ASCII.GetString(buffer, 0, count));
+				try {
+					while ((count = peerIn.Read(buffer, 0, buffer.Length)) > 0)
+						lock (received) received.Append(Encoding.ASCII.GetString(buffer, 0, count));
+				} catch (IOException) {
+					// socat is gone: the pair's test class has ended.
+				}
 			}) { IsBackground = true }.Start();
 		}
 
