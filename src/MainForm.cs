@@ -172,6 +172,11 @@ namespace SimpleLogger {
 					comboBoxStopbit.Enabled = false;
 					textBoxDelimiter.Enabled = false;
 				} catch (Exception e) {
+					// As when the port fails to open: it is closed again and Start is enabled.
+					rs232c.Close();
+					buttonStart.Enabled = true;
+					buttonStop.Enabled = false;
+					buttonExit.Enabled = true;
 					PrintError(e.ToString());
 				}
 			} else {
@@ -283,7 +288,7 @@ namespace SimpleLogger {
 								fileStream = null;
 
 								// Zero means no limit. Breaking out ends the thread, and the
-								// finally block then runs StopLogger.
+								// finally block then closes the port and runs StopLogger.
 								if ((fileSizeMax != 0) && (recordSize >= fileSizeMax)) {
 									PrintMessage("ファイルサイズが最大値({0}kbytes)を超えたのでログ取得を停止します．", fileSizeMax / rxSleepTimeDisabled);
 									break;
@@ -320,7 +325,14 @@ namespace SimpleLogger {
 				// Clearing the reference makes the next StartLogger create a new worker. While the
 				// thread lives, StartLogger only sets the enable flag again.
 				rxThread = null;
-				if (!rxThreadFinished) StopLogger();
+				if (!rxThreadFinished) {
+					if (rs232c.IsOpen) {
+						rs232c.Close();
+						PrintMessage ("{0}ポートを閉じました", rs232c.Port);
+					}
+					// StopLogger changes the controls, so it runs on the UI thread.
+					Invoke(new ThreadStart(StopLogger));
+				}
 			}
 		}
 
@@ -536,15 +548,15 @@ namespace SimpleLogger {
 			string message = string.Format(m, args);
 			// Once the form is finishing, messages are formatted but dropped instead of invoked.
 			if (rxThreadFinished) return;
-			logMessage = message + "\r\n";
-			textBoxLog.Invoke(new EventHandler(TextBoxLogUpdate));
+			// The message goes with the call as its sender, so that a message from the other thread
+			// cannot take its place before it is shown.
+			textBoxLog.Invoke(new EventHandler(TextBoxLogUpdate), message + "\r\n", EventArgs.Empty);
 		}
 
 		void AppendMessage(string m, params object[] args) {
 			string message = string.Format(m, args);
 			if (rxThreadFinished) return;
-			logMessage = message;
-			textBoxLog.Invoke(new EventHandler(TextBoxLogUpdate));
+			textBoxLog.Invoke(new EventHandler(TextBoxLogUpdate), message, EventArgs.Empty);
 		}
 
 		void PrintError(string m, params object[] args) {
@@ -663,9 +675,9 @@ namespace SimpleLogger {
 		}
 
 		public void TextBoxLogUpdate(object sender, EventArgs e) {
-			// Locks around the shared message fields, which are written from the worker thread
-			// before Invoke.
+			// sender is the message that PrintMessage or AppendMessage passed with Invoke.
 			lock(this) {
+				logMessage = (string)sender;
 				// The newest message goes first. When the text would reach MaxLength (32766), the
 				// older text is cut so that the total stays under the limit.
 				if (textBoxLog.Text.Length + logMessage.Length >= textBoxLog.MaxLength)

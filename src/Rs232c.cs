@@ -349,30 +349,38 @@ namespace SimpleLogger
             }
 
             // シリアルポート設定
+            int stateResult;
             unsafe
             {
                 // fixed pins dcb so the garbage collector cannot move it while native code reads
                 // through the pointer.
                 fixed (DCB* pdcb = &dcb)
                 {
-                    SetCommState(hComm, pdcb);
+                    stateResult = SetCommState(hComm, pdcb);
                 }
             }
 
             // タイムアウトの設定
+            int timeoutsResult;
             unsafe
             {
                 // The timeouts struct is pinned for the same reason as dcb.
                 fixed (COMMTIMEOUTS* pCommTimeouts = &commTimeOuts)
                 {
-                    SetCommTimeouts(hComm, pCommTimeouts);
+                    timeoutsResult = SetCommTimeouts(hComm, pCommTimeouts);
                 }
+            }
+
+            // 設定に失敗
+            if ((stateResult == 0) || (timeoutsResult == 0))
+            {
+                CloseHandle(hComm);
+                openFlag = false;
+                return false;
             }
 
             // ポートオープンに成功
             openFlag = true;
-            // The flag is set even when applying the state or timeouts does not succeed, because
-            // their return values are not examined.
             return true;
         }
 

@@ -85,11 +85,15 @@ namespace SimpleLogger.Tests {
 			Assert.False(Get<Button>("buttonStart").Enabled);
 		}
 
-		[Fact]
-		public void J2_APortWithNoDeviceFailsToOpen() {
-			Get<ComboBox>("comboBoxPort").SelectedIndex = 1;
+		[Theory]
+		[InlineData(1, 6, "COM2")] // no device
+		[InlineData(0, 7, "COM1")] // 14400 baud, which the device refuses
+		public void J2_APortThatCannotBeOpenedOrSetUpFailsToOpen(int port, int baudRate, string name) {
+			Get<ComboBox>("comboBoxPort").SelectedIndex = port;
+			Get<ComboBox>("comboBoxBaudrate").SelectedIndex = baudRate;
 			Click("buttonStart");
-			Assert.Contains("COM2ポートを開くのに失敗しました．", Log);
+			Assert.Contains(name + "ポートを開くのに失敗しました．", Log);
+			Assert.False(Get<Rs232c>("rs232c").IsOpen);
 			Assert.True(Get<Button>("buttonStart").Enabled);
 			Assert.True(Get<ComboBox>("comboBoxPort").Enabled);
 		}
@@ -124,9 +128,15 @@ namespace SimpleLogger.Tests {
 			Get<TextBox>("textBoxFileName").Text = logFile;
 			Get<TextBox>("textBoxFileSize").Text = "1";
 			Start();
+			// The worker must leave the controls to the UI thread.
+			Thread uiThread = Thread.CurrentThread, changedOn = null;
+			Get<Button>("buttonStart").EnabledChanged += (sender, e) => changedOn = Thread.CurrentThread;
 			pair.Send(new string('x', 1010) + "\r\n");
 			WaitForLog("ファイルサイズが最大値(1kbytes)を超えたのでログ取得を停止します．");
 			SerialPair.Until(() => Get<Button>("buttonStart").Enabled, "Start to be enabled");
+			Assert.Same(uiThread, changedOn);
+			Assert.Contains("COM1ポートを閉じました", Log);
+			Assert.False(Get<Rs232c>("rs232c").IsOpen);
 			Assert.InRange(new FileInfo(logFile).Length, 1000, 1015);
 		}
 
