@@ -154,9 +154,9 @@ namespace SimpleLogger
             //DCBの設定
             dcb = new DCB();
             dcb.BaudRate = baudRate;	// 通信速度
-            dcb.ByteSize = 8;			// データビット長
-            dcb.Parity = (byte)ParityBits.None;         // パリティビット
-            dcb.StopBits = (byte)StopBits.B10;			// ストップビット
+            dcb.ByteSize = Constants.DATABITS_8;			// データビット長
+            dcb.Parity = Constants.PARITY_NONE;         // パリティビット
+            dcb.StopBits = Constants.STOPBITS_10;			// ストップビット
             dcb.fBitFields = 0;							// ビットフィールドのクリア
 
             // DTR信号・RTS信号は通信中に送信したままになる
@@ -247,48 +247,45 @@ namespace SimpleLogger
             // setters behave the same way for unmatched values.
             if (bs == ByteSize.B7)
             {//bs == "7"
-                dcb.ByteSize = 7;
+                dcb.ByteSize = Constants.DATABITS_7;
             }
             else if (bs == ByteSize.B8)
             {//bs == "8"
-                dcb.ByteSize = 8;
+                dcb.ByteSize = Constants.DATABITS_8;
             }
         }
 
         /// <param name="pb">パリティビット</param>
         public void SetParity(ParityBits pb)
         {
-            // The native parity codes are None=0, Odd=1, Even=2, matching PARITY_NONE, PARITY_ODD
-            // and PARITY_EVEN.
             if (pb == ParityBits.None)
             {//pb == None
-                dcb.Parity = 0;
+                dcb.Parity = Constants.PARITY_NONE;
             }
             else if (pb == ParityBits.Even)
             {//pb == Even
-                dcb.Parity = 2;
+                dcb.Parity = Constants.PARITY_EVEN;
             }
             else if (pb == ParityBits.Odd)
             {//pb == Odd
-                dcb.Parity = 1;
+                dcb.Parity = Constants.PARITY_ODD;
             }
         }
 
         /// <param name="sb">ストップビット</param>
         public void SetStopBits(StopBits sb)
         {
-            // The native codes 0, 1 and 2 match STOPBITS_10, STOPBITS_15 and STOPBITS_20.
             if (sb == StopBits.B10)
             {//sb == "1(10)"
-                dcb.StopBits = 0;
+                dcb.StopBits = Constants.STOPBITS_10;
             }
             else if (sb == StopBits.B15)
             {//sb == "1.5(15)"
-                dcb.StopBits = 1;
+                dcb.StopBits = Constants.STOPBITS_15;
             }
             else if (sb == StopBits.B20)
             {//sb == "2(20)"
-                dcb.StopBits = 2;
+                dcb.StopBits = Constants.STOPBITS_20;
             }
         }
 
@@ -301,10 +298,10 @@ namespace SimpleLogger
                 dcb.fBitFields = 0x1090;
 
                 // DTR(送信準備完了信号)信号は通信中に送信したままになる
-                dcb.fBitFields = dcb.fBitFields | (0x01 << 4);
+                dcb.fBitFields = dcb.fBitFields | Constants.DTR_CONTROL_ENABLE;
 
                 // RTS(送信要求信号)信号は通信中に送信したままになる
-                dcb.fBitFields = dcb.fBitFields | (0x01 << 12);
+                dcb.fBitFields = dcb.fBitFields | Constants.RTS_CONTROL_ENABLE;
             }
             else if (fc == FlowControl.Hardware)
             {//fc == "ハードウエア制御"
