@@ -146,7 +146,7 @@ namespace SimpleLogger {
 					fileName = textBoxFileName.Text;
 					fileName = Path.GetFullPath(fileName);
 					if (fileEnabled && (fileName != ""))
-						fileSizeMax = int.Parse(textBoxFileSize.Text) * rxSleepTimeDisabled;
+						fileSizeMax = int.Parse(textBoxFileSize.Text) * 1000;
 					delimiter = textBoxDelimiter.Text;
 
 					if (rxThread == null) {
@@ -290,7 +290,7 @@ namespace SimpleLogger {
 								// Zero means no limit. Breaking out ends the thread, and the
 								// finally block then closes the port and runs StopLogger.
 								if ((fileSizeMax != 0) && (recordSize >= fileSizeMax)) {
-									PrintMessage("ファイルサイズが最大値({0}kbytes)を超えたのでログ取得を停止します．", fileSizeMax / rxSleepTimeDisabled);
+									PrintMessage("ファイルサイズが最大値({0}kbytes)を超えたのでログ取得を停止します．", fileSizeMax / 1000);
 									break;
 								}
 							}
@@ -587,16 +587,16 @@ namespace SimpleLogger {
 		/// order.
 		/// </summary>
 		private byte[] ConvertStrToBytes(string str) {
-			byte[][] rxBytes = new byte[str.Length][];
+			byte[][] charBytes = new byte[str.Length][];
 			byte[] result = new byte[str.Length];
 
 			char[] chars = str.ToCharArray();
 			int index = 0;
 			for (int i = 0; i < chars.Length; i++) {
-				rxBytes[i] = System.BitConverter.GetBytes(chars[i]);
-				for (int j = 0; j < rxBytes[i].Length - 1; j++)
-					result[index + j] = rxBytes[i][j];
-				index += rxBytes[i].Length - 1;
+				charBytes[i] = System.BitConverter.GetBytes(chars[i]);
+				for (int j = 0; j < charBytes[i].Length - 1; j++)
+					result[index + j] = charBytes[i][j];
+				index += charBytes[i].Length - 1;
 			}
 
 			return result;
@@ -609,8 +609,7 @@ namespace SimpleLogger {
 			char[] chars = new char[length];
 			for (int i = 0; i < length; i++)
 				chars[i] = Convert.ToChar(bytes[i]);
-			string result = new string(chars);
-			return result;
+			return new string(chars);
 		}
 
 		private void buttonStart_Click(object sender, System.EventArgs e) {
