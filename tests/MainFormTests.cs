@@ -8,9 +8,8 @@ using Xunit;
 
 namespace SimpleLogger.Tests {
 	/// <summary>
-	/// The jobs J1-J8 of ../shared/jobs.md, each through a MainForm made as Main makes it, shown on
-	/// the X display, with its controls set and its wired handlers fired as a user's clicks and keys
-	/// would.
+	/// SimpleLogger's jobs, each through a MainForm made as Main makes it, shown on the X display,
+	/// with its controls set and its wired handlers fired as a user's clicks and keys would.
 	/// </summary>
 	public class MainFormTests : IClassFixture<SerialPair>, IDisposable {
 		readonly SerialPair pair;
@@ -56,7 +55,7 @@ namespace SimpleLogger.Tests {
 		}
 
 		[Fact]
-		public void J1_StartShowsTheWindowWithItsDefaults() {
+		public void TheWindowOpensWithItsDefaults() {
 			Assert.Equal("SimpleLogger", form.Text);
 			Assert.Equal(new[] { "メイン", "設定" }, Get<TabControl>("tabControl1").TabPages.Cast<TabPage>().Select(page => page.Text));
 			Assert.Equal("ファイル", form.Menu.MenuItems[0].Text);
@@ -71,7 +70,7 @@ namespace SimpleLogger.Tests {
 		[Theory]
 		[InlineData(1, " crtscts", "-ixon -ixoff")]
 		[InlineData(2, "-crtscts", " ixon ixoff")]
-		public void J2_StartOpensThePortWithTheSettings(int flow, string hardwareFlow, string softwareFlow) {
+		public void StartOpensThePortWithTheSettings(int flow, string hardwareFlow, string softwareFlow) {
 			Get<ComboBox>("comboBoxBaudrate").SelectedIndex = 8;
 			Get<ComboBox>("comboBoxStopbit").SelectedIndex = 2;
 			Get<ComboBox>("comboBoxFlow").SelectedIndex = flow;
@@ -88,7 +87,7 @@ namespace SimpleLogger.Tests {
 		[Theory]
 		[InlineData(1, 6, "COM2")] // no device
 		[InlineData(0, 7, "COM1")] // 14400 baud, which the device refuses
-		public void J2_APortThatCannotBeOpenedOrSetUpFailsToOpen(int port, int baudRate, string name) {
+		public void APortThatCannotBeOpenedOrSetUpFailsToOpen(int port, int baudRate, string name) {
 			Get<ComboBox>("comboBoxPort").SelectedIndex = port;
 			Get<ComboBox>("comboBoxBaudrate").SelectedIndex = baudRate;
 			Click("buttonStart");
@@ -99,7 +98,7 @@ namespace SimpleLogger.Tests {
 		}
 
 		[Fact]
-		public void J3_ReceivedLinesGoToTheTopOfTheLog() {
+		public void ReceivedLinesGoToTheTopOfTheLog() {
 			Start();
 			pair.Send("first\r\nsec");
 			WaitForLog("first");
@@ -111,7 +110,7 @@ namespace SimpleLogger.Tests {
 		}
 
 		[Fact]
-		public void J4_ReceivedBytesAreSavedToTheFile() {
+		public void ReceivedBytesAreSavedToTheFile() {
 			Get<CheckBox>("checkBoxLogFile").Checked = true;
 			Get<TextBox>("textBoxFileName").Text = logFile;
 			Start();
@@ -123,7 +122,7 @@ namespace SimpleLogger.Tests {
 		}
 
 		[Fact]
-		public void J4_LoggingStopsAtTheMaximumSize() {
+		public void LoggingStopsAtTheMaximumSize() {
 			Get<CheckBox>("checkBoxLogFile").Checked = true;
 			Get<TextBox>("textBoxFileName").Text = logFile;
 			Get<TextBox>("textBoxFileSize").Text = "1";
@@ -141,7 +140,7 @@ namespace SimpleLogger.Tests {
 		}
 
 		[Fact]
-		public void J4_ANonNumberMaximumSizeIsAnError() {
+		public void ANonNumberMaximumSizeIsAnError() {
 			Get<CheckBox>("checkBoxLogFile").Checked = true;
 			Get<TextBox>("textBoxFileSize").Text = "ten";
 			Click("buttonStart");
@@ -149,7 +148,7 @@ namespace SimpleLogger.Tests {
 		}
 
 		[Fact]
-		public void J5_ChoosingAFilePutsItsPathInTheFileName() {
+		public void ChoosingAFilePutsItsPathInTheFileName() {
 			string chosen = logFile + ".chosen";
 			Get<TabControl>("tabControl1").SelectedIndex = 1;
 			Get<CheckBox>("checkBoxLogFile").Checked = true;
@@ -175,7 +174,7 @@ namespace SimpleLogger.Tests {
 		}
 
 		[Fact]
-		public void J6_EnterSendsTheInputAndEscapeClearsIt() {
+		public void EnterSendsTheInputAndEscapeClearsIt() {
 			TextBox input = Get<TextBox>("textBoxInput");
 			Start();
 			input.Text = "hello";
@@ -189,7 +188,7 @@ namespace SimpleLogger.Tests {
 		}
 
 		[Fact]
-		public void J6_NothingIsSentWhileThePortIsClosed() {
+		public void NothingIsSentWhileThePortIsClosed() {
 			Get<TextBox>("textBoxInput").Text = "unsent";
 			Key(Keys.Enter);
 			Thread.Sleep(300);
@@ -198,7 +197,7 @@ namespace SimpleLogger.Tests {
 		}
 
 		[Fact]
-		public void J7_StopClosesThePortAndStartOpensItAgain() {
+		public void StopClosesThePortAndStartOpensItAgain() {
 			Start();
 			Click("buttonStop");
 			WaitForLog("COM1ポートを閉じました");
@@ -213,7 +212,7 @@ namespace SimpleLogger.Tests {
 		[Theory]
 		[InlineData(false)]
 		[InlineData(true)]
-		public void J8_ExitClosesThePortAndEndsTheProgram(bool fromMenu) {
+		public void ExitClosesThePortAndEndsTheProgram(bool fromMenu) {
 			Start();
 			Thread worker = Get<Thread>("rxThread");
 			if (fromMenu) {
