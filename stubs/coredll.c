@@ -112,11 +112,11 @@ static long NowMs(void) {
 }
 
 /* Waits for up to the total budget, or the interval after the first byte; 0 bytes on time-out. */
-int ReadFile(int handle, void *buffer, int toRead, int *read_, int overlapped) {
+int ReadFile(int handle, void *buffer, int toRead, int *bytesRead, int overlapped) {
 	long deadline = NowMs() + timeouts.ReadTotalTimeoutConstant
 		+ (long)timeouts.ReadTotalTimeoutMultiplier * toRead;
 	int count = 0;
-	*read_ = 0;
+	*bytesRead = 0;
 	while (count < toRead) {
 		long wait = deadline - NowMs();
 		if (count > 0 && timeouts.ReadIntervalTimeout > 0 && timeouts.ReadIntervalTimeout < wait)
@@ -131,7 +131,7 @@ int ReadFile(int handle, void *buffer, int toRead, int *read_, int overlapped) {
 		if (n < 0 && errno == EINTR) continue;
 		if (n <= 0) return 0;
 		count += n;
-		*read_ = count;
+		*bytesRead = count;
 	}
 	return 1;
 }
